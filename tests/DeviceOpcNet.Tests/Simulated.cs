@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Linq;
 using DeviceService.Device;
+using DeviceService.NetWork.ReceiveEvent;
 using OpcCom;
 using Xunit;
 
@@ -35,6 +35,18 @@ namespace DeviceOpcNet.Tests
                 DataChange = true,
                 ListItems = bytes.Select((b, i) => new Item { ClientHandle = i + 1, ItemID = name + "." + (i + 1), Byte = b }).ToList()
             };
+        }
+
+        /// <summary>The channel Line1 holding the groups.</summary>
+        internal static Channel<Group<Item>> Line1(params Group<Item>[] groups)
+        {
+            return new Channel<Group<Item>> { Name = "Line1", ListItems = groups.ToList() };
+        }
+
+        /// <summary>A data-change handler that collects every item reported.</summary>
+        internal static DataChangeEventHandler Into(BlockingCollection<Item> received)
+        {
+            return (subscriptionHandle, requestHandle, values) => { foreach (Item value in values) received.Add(value); };
         }
 
         /// <summary>Takes items until one matches, for at most five seconds.</summary>

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DeviceService;
+using DeviceService.Device;
+using DeviceService.Handshake;
+using Xunit;
+using static DeviceOpcNet.Tests.Simulated;
+
+namespace DeviceOpcNet.Tests
+{
+    public class HandshakeTests
+    {
+        [Fact]
+        public void MonitorRaisesOnlyWhenTheBitChangesAndLogsIt()
+        {
+            string log = Path.Combine(AppContext.BaseDirectory, "Log", DateTime.Now.ToString("yyyyMMdd") + "_DEBUG_HandshakeTests.Monitor.log");
+            File.Delete(log);
+            IMonitorDevice monitor = new Server().CreateMonitor("HandshakeTests.Monitor");
+            monitor.MonitorName = "Start";
+            List<object> events = new List<object>();
+            monitor.DeviceActionComplete += e => events.Add(e);
+            monitor.DeviceValue = false;
+            monitor.DeviceValue = true;
+            monitor.DeviceValue = true;
+            monitor.DeviceValue = false;
+            Assert.Equal(new object[] { "1", "0" }, events);
+            Assert.Contains("Start=>DeviceValue ON", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void PCRequestHandshakeRunsThroughThePLCsAnswers()
+        {
+            Start("HandshakeTests.PCRequest");
+            using (Server plugin = Connect("HandshakeTests.PCRequest"))
+            using (Server plc = Connect("HandshakeTests.PCRequest"))
+            {
+                // the PLC holds Receive and Complete equal to Request while Start is on
+                bool[] bits = new bool[5];
+                IOPCGroup plcGroup = null;
+                plcGroup = plc.CreateGroup(Line1(NewGroup("PC", 0, 0, 0, 0)), "PC", (subscriptionHandle, requestHandle, values) =>
+                {
+                    foreach (Item value in values)
+                    {
+                        bits[value.ClientHandle] = value.BooleanValue;
+                    }
+                    if (bits[1] && bits[2] != bits[3])
+                    {
+                        plcGroup.SyncWrite(new[] { new Item { ClientHandle = 3, Value = bits[2] }, new Item { ClientHandle = 4, Value = bits[2] } });
+                    }
+                });
+                BlockingCollection<object> done = new BlockingCollection<object>();
+                IPCRequestHandshake handshake = plugin.CreatePCRequestHandshake(Line1(NewGroup("PC", 0, 0, 0, 0)), "PC");
+                handshake.DeviceActionComplete += e => done.Add(e);
+                handshake.DeviceAction();
+                Assert.Equal("0", WaitFor(done, e => true));
+                Assert.All(plcGroup.SyncRead(null), i => Assert.False(i.BooleanValue));
+            }
+        }
+
+        [Fact]
+        public void PCRequestHandshakeOfFewerThanFourItemsCompletesWithOne()
+        {
+            Start("HandshakeTests.PCShort");
+            using (Server plugin = Connect("HandshakeTests.PCShort"))
+            {
+                IPCRequestHandshake handshake = plugin.CreatePCRequestHandshake(NewGroup("Short", 0, 0, 0));
+                object result = null;
+                handshake.DeviceActionComplete += e => result = e;
+                handshake.DeviceAction();
+                Assert.Equal("1", result);
+            }
+        }
+
+        [Fact]
+        public void PLCRequestHandshakeAnswersEachStep()
+        {
+            Start("HandshakeTests.PLCRequest");
+            using (Server plugin = Connect("HandshakeTests.PLCRequest"))
+            using (Server plc = Connect("HandshakeTests.PLCRequest"))
+            {
+                IOPCGroup plcGroup = plc.CreateGroup(NewGroup("PLC", 0, 0, 0, 0), null);
+                IPLCRepuestHandshake handshake = plugin.CreatePLCRepuestHandshake(NewGroup("PLC", 0, 0, 0, 0));
+                BlockingCollection<string> events = new BlockingCollection<string>();
+                handshake.DeviceActionComplete += e => events.Add("DeviceAction" + e);
+                handshake.ReceiveONComplete += e => events.Add("ReceiveON" + e);
+                handshake.RequestOFFComplete += e => events.Add("RequestOFF" + e);
+                handshake.ReceiveOFFComplete += e => events.Add("ReceiveOFF" + e);
+                handshake.StartOFFComplete += e => events.Add("StartOFF" + e);
+
+                plcGroup.SyncWrite(new[] { new Item { ClientHandle = 1, Value = true }, new Item { ClientHandle = 2, Value = true } });
+                Assert.Equal("DeviceAction0", WaitFor(events, e => true));
+                handshake.ReceiveON();
+                Assert.Equal("ReceiveON0", WaitFor(events, e => true));
+                Assert.Equal(new[] { true, true }, plcGroup.SyncRead(null).Skip(2).Select(i => i.BooleanValue));
+                handshake.GetRequestOFF();
+                plcGroup.SyncWrite(new[] { new Item { ClientHandle = 2, Value = false } });
+                Assert.Equal("RequestOFF0", WaitFor(events, e => true));
+                handshake.ReceiveOFF();
+                Assert.Equal("ReceiveOFF0", WaitFor(events, e => true));
+                Assert.Equal(new[] { false, false }, plcGroup.SyncRead(null).Skip(2).Select(i => i.BooleanValue));
+                handshake.GetStartOFF();
+                plcGroup.SyncWrite(new[] { new Item { ClientHandle = 1, Value = false } });
+                Assert.Equal("StartOFF0", WaitFor(events, e => true));
+            }
+        }
+
+        [Fact]
+        public void GetRequestOFFAndGetStartOFFAnswerAtOnceWhenTheBitIsOff()
+        {
+            Start("HandshakeTests.AlreadyOff");
+            using (Server plugin = Connect("HandshakeTests.AlreadyOff"))
+            {
+                IPLCRepuestHandshake handshake = plugin.CreatePLCRepuestHandshake(Line1(NewGroup("PLC", 0, 0, 0, 0)), "PLC");
+                List<string> events = new List<string>();
+                handshake.RequestOFFComplete += e => events.Add("RequestOFF");
+                handshake.StartOFFComplete += e => events.Add("StartOFF");
+                handshake.GetRequestOFF();
+                handshake.GetStartOFF();
+                Assert.Equal(new[] { "RequestOFF", "StartOFF" }, events);
+            }
+        }
+
+        [Fact]
+        public void DountdownRaisesOnceAfterItsTimeAndNotAfterStop()
+        {
+            Dountdown running = new Dountdown(1);
+            Dountdown stopped = new Dountdown(1);
+            BlockingCollection<object> elapsed = new BlockingCollection<object>();
+            int stoppedElapsed = 0;
+            running.TimeElapsedComplete += e => elapsed.Add(e);
+            stopped.TimeElapsedComplete += e => Interlocked.Increment(ref stoppedElapsed);
+            Stopwatch watch = Stopwatch.StartNew();
+            running.Start("resend");
+            stopped.Start();
+            stopped.Stop();
+            Assert.Equal(new object[] { "resend" }, (object[])WaitFor(elapsed, e => true));
+            Assert.InRange(watch.ElapsedMilliseconds, 950, 3000);
+            Thread.Sleep(1200);
+            Assert.Empty(elapsed);
+            Assert.Equal(0, stoppedElapsed);
+        }
+    }
+}
