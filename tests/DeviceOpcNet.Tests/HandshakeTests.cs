@@ -19,7 +19,10 @@ namespace DeviceOpcNet.Tests
         public void MonitorRaisesOnlyWhenTheBitChangesAndLogsIt()
         {
             string log = Path.Combine(AppContext.BaseDirectory, "Log", DateTime.Now.ToString("yyyyMMdd") + "_DEBUG_HandshakeTests.Monitor.log");
-            File.Delete(log);
+            if (File.Exists(log))
+            {
+                File.Delete(log);
+            }
             IMonitorDevice monitor = new Server().CreateMonitor("HandshakeTests.Monitor");
             monitor.MonitorName = "Start";
             List<object> events = new List<object>();
