@@ -5,9 +5,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using DeviceOpcNet.Handshake;
 using DeviceService;
 using DeviceService.Device;
 using DeviceService.Handshake;
+using DeviceService.NetWork.ReceiveEvent;
 using Xunit;
 using static DeviceOpcNet.Tests.Simulated;
 
@@ -113,6 +116,21 @@ namespace DeviceOpcNet.Tests
         }
 
         [Fact]
+        public void PLCRequestHandshakeWritesReceiveAgainWhenThePLCFailsTheWrite()
+        {
+            FailingFirstWriteGroup group = new FailingFirstWriteGroup { DeviceGroup = NewGroup("PLC", 0, 0, 0, 0) };
+            IPLCRepuestHandshake handshake = new PLCRepuestHandshake(new FailingFirstWriteServer { Group = group }, group.DeviceGroup);
+            BlockingCollection<string> events = new BlockingCollection<string>();
+            handshake.ReceiveONComplete += e => events.Add("ReceiveON" + e);
+            handshake.ReceiveOFFComplete += e => events.Add("ReceiveOFF" + e);
+            handshake.ReceiveON();
+            Assert.Equal("ReceiveON0", WaitFor(events, e => true));
+            handshake.ReceiveOFF();
+            Assert.Equal("ReceiveOFF0", WaitFor(events, e => true));
+            Assert.Equal(new object[] { 1, 1, 0, 0 }, group.Written);
+        }
+
+        [Fact]
         public void GetRequestOFFAndGetStartOFFAnswerAtOnceWhenTheBitIsOff()
         {
             Start("HandshakeTests.AlreadyOff");
@@ -146,6 +164,50 @@ namespace DeviceOpcNet.Tests
             Thread.Sleep(1200);
             Assert.Empty(elapsed);
             Assert.Equal(0, stoppedElapsed);
+        }
+
+        /// <summary>A PLC's server that hands out one group, which fails the first asynchronous write of each request handle.</summary>
+        private class FailingFirstWriteServer : IOPCServer
+        {
+            public IOPCGroup Group;
+            public event GlobalDataChangeEventHandler GlobalDataChange { add { } remove { } }
+            public event ServerShutDownArgs ServerShutDown { add { } remove { } }
+            public bool ConnectionStatus { get; set; }
+            public IOPCGroup CreateGroup(Group<Item> Group, DataChangeEventHandler DataChange) { return this.Group; }
+            public IOPCGroup CreateGroup(Channel<Group<Item>> Channel, string GroupName, DataChangeEventHandler DataChange) { throw new NotSupportedException(); }
+            public bool ConnectRemoteServer(DeviceServer DeviceServer) { throw new NotSupportedException(); }
+            public bool DisConnectRemoteServer() { throw new NotSupportedException(); }
+            public bool RemoveGroup(string GroupName) { throw new NotSupportedException(); }
+            public bool ExistGroup(string GroupName) { throw new NotSupportedException(); }
+            public IMonitorDevice CreateMonitor(string LogName) { throw new NotSupportedException(); }
+            public IPCRequestHandshake CreatePCRequestHandshake(Group<Item> Group) { throw new NotSupportedException(); }
+            public IPCRequestHandshake CreatePCRequestHandshake(Channel<Group<Item>> Channel, string GroupName) { throw new NotSupportedException(); }
+            public IPLCRepuestHandshake CreatePLCRepuestHandshake(Group<Item> Group) { throw new NotSupportedException(); }
+            public IPLCRepuestHandshake CreatePLCRepuestHandshake(Channel<Group<Item>> Channel, string GroupName) { throw new NotSupportedException(); }
+        }
+
+        private class FailingFirstWriteGroup : IOPCGroup
+        {
+            private readonly HashSet<string> failed = new HashSet<string>();
+            /// <summary>The request handle of every write, in order.</summary>
+            public List<object> Written = new List<object>();
+            public string GroupName { get; set; }
+            public Group<Item> DeviceGroup { get; set; }
+            public event AsyncReadCompleteEventHandler AsyncReadComplete { add { } remove { } }
+            public event AsyncWriteCompleteEventHandler AsyncWriteComplete;
+            public void AsyncWrite(Item[] ItemValues, object requestHandle)
+            {
+                Written.Add(requestHandle);
+                bool succeeded = !failed.Add(requestHandle.ToString());
+                Item[] results = ItemValues.Select(i => new Item { ClientHandle = i.ClientHandle, ResultID = succeeded }).ToArray();
+                Task.Run(() => AsyncWriteComplete(results, requestHandle));
+            }
+            public Item[] SyncWrite(Item[] ItemValues) { throw new NotSupportedException(); }
+            public Item[] SyncRead(Item[] ItemValues) { throw new NotSupportedException(); }
+            public void AsyncRead(Item[] ItemValues, object requestHandle) { throw new NotSupportedException(); }
+            public void Refresh() { throw new NotSupportedException(); }
+            public void Refresh(object requestHandle) { throw new NotSupportedException(); }
+            public bool ResetDeviceGroupValue() { throw new NotSupportedException(); }
         }
     }
 }

@@ -215,11 +215,13 @@ namespace DeviceOpcNet.Handshake
                         if (requestHandle.ToString() == (Group.TransactionID + 1).ToString())
                         {
                             ReceiveONdd.Stop();
+                            isReceiveON = true;
                             ReceiveON();
                         }
                         else
                         {
                             ReceiveOFFdd.Stop();
+                            isReceiveOFF = true;
                             ReceiveOFF();
                         }
                     }
