@@ -188,7 +188,6 @@ namespace DeviceOpcNet.Tests
 
         private class FailingFirstWriteGroup : IOPCGroup
         {
-            private readonly HashSet<string> failed = new HashSet<string>();
             /// <summary>The request handle of every write, in order.</summary>
             public List<object> Written = new List<object>();
             public string GroupName { get; set; }
@@ -197,8 +196,8 @@ namespace DeviceOpcNet.Tests
             public event AsyncWriteCompleteEventHandler AsyncWriteComplete;
             public void AsyncWrite(Item[] ItemValues, object requestHandle)
             {
+                bool succeeded = Written.Contains(requestHandle);
                 Written.Add(requestHandle);
-                bool succeeded = !failed.Add(requestHandle.ToString());
                 Item[] results = ItemValues.Select(i => new Item { ClientHandle = i.ClientHandle, ResultID = succeeded }).ToArray();
                 Task.Run(() => AsyncWriteComplete(results, requestHandle));
             }
