@@ -10,75 +10,18 @@ namespace DeviceOpcNet
     using OpcCom;
     using System;
     using System.Collections;
-    using System.Collections.Generic;
     using System.Linq;
-    using System.Runtime.CompilerServices;
-    using System.Threading;
     using Item = DeviceService.Device.Item;
 
     public class Server : IOPCServer, IDisposable
     {
-        private GlobalDataChangeEventHandler m_GlobalDataChange;
         private IDiscovery m_discovery = new ServerEnumerator();
-        private DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs m_ShutDown;
         private Opc.Da.Server m_server = null;
         private bool m_status;
 
-        public event DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler GlobalDataChange
-        {
-            add
-            {
-                DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler handler2;
-                DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler globalDataChange = this.m_GlobalDataChange;
-                do
-                {
-                    handler2 = globalDataChange;
-                    DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler handler3 = (DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler) Delegate.Combine(handler2, value);
-                    globalDataChange = Interlocked.CompareExchange<DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler>(ref this.m_GlobalDataChange, handler3, handler2);
-                }
-                while (globalDataChange != handler2);
-            }
-            remove
-            {
-                DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler handler2;
-                DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler globalDataChange = this.m_GlobalDataChange;
-                do
-                {
-                    handler2 = globalDataChange;
-                    DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler handler3 = (DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler) Delegate.Remove(handler2, value);
-                    globalDataChange = Interlocked.CompareExchange<DeviceService.NetWork.ReceiveEvent.GlobalDataChangeEventHandler>(ref this.m_GlobalDataChange, handler3, handler2);
-                }
-                while (globalDataChange != handler2);
-            }
-        }
+        public event GlobalDataChangeEventHandler GlobalDataChange;
 
-        public event DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs ServerShutDown
-        {
-            add
-            {
-                DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs args2;
-                DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs m_ShutDown = this.m_ShutDown;
-                do
-                {
-                    args2 = m_ShutDown;
-                    DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs args3 = (DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs) Delegate.Combine(args2, value);
-                    m_ShutDown = Interlocked.CompareExchange<DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs>(ref this.m_ShutDown, args3, args2);
-                }
-                while (m_ShutDown != args2);
-            }
-            remove
-            {
-                DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs args2;
-                DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs m_ShutDown = this.m_ShutDown;
-                do
-                {
-                    args2 = m_ShutDown;
-                    DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs args3 = (DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs) Delegate.Remove(args2, value);
-                    m_ShutDown = Interlocked.CompareExchange<DeviceService.NetWork.ReceiveEvent.ServerShutDownArgs>(ref this.m_ShutDown, args3, args2);
-                }
-                while (m_ShutDown != args2);
-            }
-        }
+        public event ServerShutDownArgs ServerShutDown;
 
         public bool ConnectRemoteServer(DeviceServer DeviceServer)
         {
@@ -87,8 +30,7 @@ namespace DeviceOpcNet
                 Opc.Server[] availableServers = this.m_discovery.GetAvailableServers(Specification.COM_DA_20, DeviceServer.RemoteIP, null);
                 if (availableServers != null)
                 {
-                    foreach (Opc.Da.Server server in from n in availableServers
-                        select (Opc.Da.Server) n)
+                    foreach (Opc.Da.Server server in availableServers)
                     {
                         if (string.Compare(server.Name, string.Format("{0}{1}", ((DeviceServer.RemoteIP == "127.0.0.1") || (DeviceServer.RemoteIP == "localhost")) ? "" : string.Format("{0}.", DeviceServer.RemoteIP), DeviceServer.ServerName), true) == 0)
                         {
@@ -116,9 +58,9 @@ namespace DeviceOpcNet
         {
             try
             {
-                if (this.m_ShutDown != null)
+                if (this.ServerShutDown != null)
                 {
-                    this.m_ShutDown(reason);
+                    this.ServerShutDown(reason);
                 }
             }
             catch (Exception exception)
@@ -149,7 +91,7 @@ namespace DeviceOpcNet
             }
         }
 
-        public DeviceService.IOPCGroup CreateGroup(Group<Item> Group, DataChangeEventHandler DataChange)
+        public IOPCGroup CreateGroup(Group<Item> Group, DataChangeEventHandler DataChange)
         {
             try
             {
@@ -162,13 +104,11 @@ namespace DeviceOpcNet
             }
         }
 
-        public DeviceService.IOPCGroup CreateGroup(Channel<Group<Item>> Channel, string GroupName, DataChangeEventHandler DataChange)
+        public IOPCGroup CreateGroup(Channel<Group<Item>> Channel, string GroupName, DataChangeEventHandler DataChange)
         {
             try
             {
-                Group<Item> group = (from n in Channel.ListItems
-                    where n.Name == GroupName
-                    select n).FirstOrDefault<Group<Item>>();
+                Group<Item> group = Channel.ListItems.Where(n => n.Name == GroupName).FirstOrDefault();
                 if (group != null)
                 {
                     return this.CreateGroup(group, Channel.Name, DataChange);
@@ -198,22 +138,21 @@ namespace DeviceOpcNet
                 };
                 if (!this.ExistGroup(state.Name))
                 {
-                    int num;
                     Opc.Da.Subscription opcSubscription = (Opc.Da.Subscription) this.m_server.CreateSubscription(state);
                     if ((Group.ListItems != null) && (Group.ListItems.Count > 0))
                     {
                         Opc.Da.Item[] items = new Opc.Da.Item[Group.ListItems.Count];
-                        for (num = 0; num < Group.ListItems.Count; num++)
+                        for (int i = 0; i < Group.ListItems.Count; i++)
                         {
-                            items[num] = new Opc.Da.Item();
-                            items[num].ClientHandle = Group.ListItems[num].ClientHandle;
-                            items[num].ItemName = (((ChannelName == null) || (ChannelName == "")) ? Group.ListItems[num].ItemID : (ChannelName + "." + Group.ListItems[num].ItemID));
-                            items[num].DeviceByte = Group.ListItems[num].Byte;
-                            items[num].DecimalDigit = Group.ListItems[num].DecimalDigit;
+                            items[i] = new Opc.Da.Item();
+                            items[i].ClientHandle = Group.ListItems[i].ClientHandle;
+                            items[i].ItemName = (((ChannelName == null) || (ChannelName == "")) ? Group.ListItems[i].ItemID : (ChannelName + "." + Group.ListItems[i].ItemID));
+                            items[i].DeviceByte = Group.ListItems[i].Byte;
+                            items[i].DecimalDigit = Group.ListItems[i].DecimalDigit;
                         }
                         opcSubscription.AddItems(items);
                     }
-                    DeviceOpcNet.Group group2 = new DeviceOpcNet.Group {
+                    DeviceOpcNet.Group opcGroup = new DeviceOpcNet.Group {
                         GroupName = state.Name,
                         DeviceGroup = Group
                     };
@@ -224,40 +163,40 @@ namespace DeviceOpcNet
                             {
                                 if (DataChange != null)
                                 {
-                                    DeviceService.Device.Item[] source = new DeviceService.Device.Item[values.Length];
+                                    Item[] changedItems = new Item[values.Length];
                                     for (int i = 0; i < values.Length; i++)
                                     {
-                                        source[i] = new DeviceService.Device.Item();
-                                        source[i].ClientHandle = (int) values[i].ClientHandle;
-                                        source[i].ResultID = values[i].ResultID.Succeeded();
-                                        source[i].Quality = values[i].Quality.ToString();
-                                        source[i].DecimalDigit = values[i].DecimalDigit;
-                                        source[i].Byte = values[i].DeviceByte;
+                                        changedItems[i] = new Item();
+                                        changedItems[i].ClientHandle = (int) values[i].ClientHandle;
+                                        changedItems[i].ResultID = values[i].ResultID.Succeeded();
+                                        changedItems[i].Quality = values[i].Quality.ToString();
+                                        changedItems[i].DecimalDigit = values[i].DecimalDigit;
+                                        changedItems[i].Byte = values[i].DeviceByte;
                                         if (values[i].DeviceByte == 0)
                                         {
-                                            source[i].BooleanValue = ((values[i].Value != null) && ((bool) values[i].Value));
+                                            changedItems[i].BooleanValue = ((values[i].Value != null) && ((bool) values[i].Value));
                                         }
                                         else if (values[i].DeviceByte == 1)
                                         {
-                                            source[i].Value = (values[i].Value != null) ? values[i].Value.ToString() : "0";
-                                            source[i].DecimalValue = int.Parse(source[i].Value.ToString());
+                                            changedItems[i].Value = (values[i].Value != null) ? values[i].Value.ToString() : "0";
+                                            changedItems[i].DecimalValue = int.Parse(changedItems[i].Value.ToString());
                                         }
                                         else
                                         {
-                                            source[i].Value = (values[i].Value != null) ? values[i].Value.ToString() : "0";
+                                            changedItems[i].Value = (values[i].Value != null) ? values[i].Value.ToString() : "0";
                                         }
                                     }
-                                    DataChange(subscriptionHandle, requestHandle, source);
+                                    DataChange(subscriptionHandle, requestHandle, changedItems);
                                 }
                             }
                             catch (Exception exception)
                             {
-                                DeviceCommon.Log.Log.GetIns().WriteErrorLog(exception, Log.LogType.UserLog);
+                                Log.GetIns().WriteErrorLog(exception, Log.LogType.UserLog);
                             }
                         };
                     }
-                    group2.subscription = opcSubscription;
-                    return group2;
+                    opcGroup.subscription = opcSubscription;
+                    return opcGroup;
                 }
                 ArrayList messageList = new ArrayList {
                     string.Format("已存在组{0}", state.Name)
@@ -265,9 +204,9 @@ namespace DeviceOpcNet
                 Log.GetIns().WriteReadmeLog(messageList, Log.LogType.UserLog);
                 return null;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                Log.GetIns().WriteErrorLog(exception2, Log.LogType.UserLog);
+                Log.GetIns().WriteErrorLog(exception, Log.LogType.UserLog);
                 return null;
             }
         }
