@@ -47,41 +47,14 @@ namespace DeviceOpcNet.Handshake
             StartOFF = 1,
             RequestOFF = 2,
         }
-        DeviceActionEventArgs t;
-        DeviceService.Dountdown startRequestONdd;
-        DeviceService.Dountdown startOFFdd;
-        DeviceService.Dountdown RequestOFFdd;
+        Dountdown startRequestONdd;
+        Dountdown startOFFdd;
+        Dountdown RequestOFFdd;
         bool isWriteComplete = true;
         /// <summary>
         /// 设备动作完成回调
         /// </summary>
-        public event DeviceActionEventArgs DeviceActionComplete
-        {
-            add
-            {
-                DeviceActionEventArgs tmp = t;
-                DeviceActionEventArgs comparand;
-                do
-                {
-                    comparand = tmp;
-                    DeviceActionEventArgs value2 = (DeviceActionEventArgs)Delegate.Combine(comparand, value);
-                    tmp = Interlocked.CompareExchange<DeviceActionEventArgs>(ref t, value2, comparand);
-                }
-                while ((tmp != comparand));
-            }
-            remove
-            {
-                DeviceActionEventArgs tmp = t;
-                DeviceActionEventArgs comparand;
-                do
-                {
-                    comparand = tmp;
-                    DeviceActionEventArgs value2 = (DeviceActionEventArgs)Delegate.Remove(comparand, value);
-                    tmp = Interlocked.CompareExchange<DeviceActionEventArgs>(ref t, value2, comparand);
-                }
-                while ((tmp != comparand));
-            }
-        }
+        public event DeviceActionEventArgs DeviceActionComplete;
         #endregion
 
         #endregion
@@ -179,9 +152,8 @@ namespace DeviceOpcNet.Handshake
                 this.GroupStart.DataChange = false;
                 this.GroupStart.Name = this.Group.Name + "Start";
                 Item tItemStart;
-                foreach (var item in this.Group.ListItems)
+                foreach (Item tItem in this.Group.ListItems)
                 {
-                    Item tItem = item;
                     if (tItem.ClientHandle == 1)
                     {
                         tItemStart = new Item();
@@ -200,9 +172,8 @@ namespace DeviceOpcNet.Handshake
                 this.GroupRequest.DataChange = false;
                 this.GroupRequest.Name = this.Group.Name + "Request";
                 Item tItemRequest;
-                foreach (var item in this.Group.ListItems)
+                foreach (Item tItem in this.Group.ListItems)
                 {
-                    Item tItem = item;
                     if (tItem.ClientHandle == 2)
                     {
                         tItemRequest = new Item();
@@ -233,9 +204,9 @@ namespace DeviceOpcNet.Handshake
                     OPCGroupRequest.AsyncWriteComplete += OPCGroupRequest_AsyncWriteComplete;
                 }
 
-                this.startRequestONdd = new DeviceService.Dountdown(90);
-                this.startOFFdd = new DeviceService.Dountdown(90);
-                this.RequestOFFdd = new DeviceService.Dountdown(90);
+                this.startRequestONdd = new Dountdown(90);
+                this.startOFFdd = new Dountdown(90);
+                this.RequestOFFdd = new Dountdown(90);
                 this.startRequestONdd.TimeElapsedComplete += new DountdownEventArgs(startRequestONdd_TimeElapsedComplete);
                 this.startOFFdd.TimeElapsedComplete += new DountdownEventArgs(startOFFdd_TimeElapsedComplete);
                 this.RequestOFFdd.TimeElapsedComplete += new DountdownEventArgs(RequestOFFdd_TimeElapsedComplete); 
@@ -262,9 +233,8 @@ namespace DeviceOpcNet.Handshake
                 this.GroupStart.DataChange = false;
                 this.GroupStart.Name = Group.Name + "Start";
                 Item tItemStart;
-                foreach (var item in Group.ListItems)
+                foreach (Item tItem in Group.ListItems)
                 {
-                    Item tItem = item;
                     if (tItem.ClientHandle == 1)
                     {
                         tItemStart = new Item();
@@ -283,9 +253,8 @@ namespace DeviceOpcNet.Handshake
                 this.GroupRequest.DataChange = false;
                 this.GroupRequest.Name = Group.Name + "Request";
                 Item tItemRequest;
-                foreach (var item in Group.ListItems)
+                foreach (Item tItem in Group.ListItems)
                 {
-                    Item tItem = item;
                     if (tItem.ClientHandle == 2)
                     {
                         tItemRequest = new Item();
@@ -316,9 +285,9 @@ namespace DeviceOpcNet.Handshake
                     OPCGroupRequest.AsyncWriteComplete += OPCGroupRequest_AsyncWriteComplete;
                 }
 
-                this.startRequestONdd = new DeviceService.Dountdown(90);
-                this.startOFFdd = new DeviceService.Dountdown(90);
-                this.RequestOFFdd = new DeviceService.Dountdown(90);
+                this.startRequestONdd = new Dountdown(90);
+                this.startOFFdd = new Dountdown(90);
+                this.RequestOFFdd = new Dountdown(90);
                 this.startRequestONdd.TimeElapsedComplete += new DountdownEventArgs(startRequestONdd_TimeElapsedComplete);
                 this.startOFFdd.TimeElapsedComplete += new DountdownEventArgs(startOFFdd_TimeElapsedComplete);
                 this.RequestOFFdd.TimeElapsedComplete += new DountdownEventArgs(RequestOFFdd_TimeElapsedComplete);  
@@ -361,7 +330,7 @@ namespace DeviceOpcNet.Handshake
                 }
                 else
                 {
-                    t("1");
+                    DeviceActionComplete("1");
                 }
             }
             catch ( Exception e )
@@ -609,19 +578,19 @@ namespace DeviceOpcNet.Handshake
                         switch (writeEnum)
                         {
                             case WriteEnum.StartRequestON:
-                                this.startRequestONdd.Start(new object[0]);
+                                this.startRequestONdd.Start();
 
                                 Item[] StartRequestONItem = OPCGroup.DeviceGroup.ListItems.Where(c => c.ClientHandle == 1 || c.ClientHandle == 2).ToArray();
                                 StartRequestONItem.ToList().ForEach(v => v.Value = "1");
                                 OPCGroup.AsyncWrite(StartRequestONItem, this.Group.TransactionID);
                                 break;
                             case WriteEnum.StartOFF:
-                                this.startOFFdd.Start(new object[0]);
+                                this.startOFFdd.Start();
                                 OPCGroupStart.DeviceGroup.ListItems.ForEach(v => v.Value = "0");
                                 OPCGroupStart.AsyncWrite(OPCGroupStart.DeviceGroup.ListItems.ToArray(), this.GroupStart.TransactionID);
                                 break;
                             case WriteEnum.RequestOFF:
-                                this.RequestOFFdd.Start(new object[0]);
+                                this.RequestOFFdd.Start();
                                 OPCGroupRequest.DeviceGroup.ListItems.ForEach(v => v.Value = "0");
                                 OPCGroupRequest.AsyncWrite(OPCGroupRequest.DeviceGroup.ListItems.ToArray(), this.GroupRequest.TransactionID);
                                 break;
@@ -676,7 +645,7 @@ namespace DeviceOpcNet.Handshake
                     if (isRunning)
                     {
                         isRunning = false;
-                        t("0");
+                        DeviceActionComplete("0");
                     }
                 }
             }
