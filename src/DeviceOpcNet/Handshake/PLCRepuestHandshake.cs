@@ -419,8 +419,7 @@ namespace DeviceOpcNet.Handshake
                         _HandshakeChange = true;
                         if (DeviceActionComplete != null)
                         {
-                            BackgroundWorker b = new BackgroundWorker();
-                            try
+                            using (BackgroundWorker b = new BackgroundWorker())
                             {
                                 b.DoWork += (object send, DoWorkEventArgs args) =>
                                 {
@@ -438,10 +437,6 @@ namespace DeviceOpcNet.Handshake
                                     b.Dispose();
                                 };
                                 b.RunWorkerAsync();
-                            }
-                            finally
-                            {
-                                if (b != null) b.Dispose();
                             }
                         }
                         arrLog = new ArrayList();
