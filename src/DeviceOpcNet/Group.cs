@@ -63,7 +63,7 @@ namespace DeviceOpcNet
         }
 
         /// <summary>
-        /// 写 OPC （同步写） 需要区分线程  实现完成
+        /// 写 OPC （同步写） 需要区分线程
         /// </summary>
         /// <param name="ItemValues"></param>
         /// <returns></returns>
@@ -136,7 +136,7 @@ namespace DeviceOpcNet
             }
         }
         /// <summary>
-        /// OPC异步写处理 ，写入控制器  实现完成
+        /// OPC异步写处理 ，写入控制器
         /// </summary>
         /// <param name="ItemValues"></param>
         /// <param name="requestHandle"></param>
@@ -169,7 +169,7 @@ namespace DeviceOpcNet
                     }
 
                     IRequest request = null;
-                    Opc.IdentifiedResult[] results = subscription.Write(values, requestHandle, new Opc.Da.WriteCompleteEventHandler(OnWriteComplete), out request);
+                    subscription.Write(values, requestHandle, new Opc.Da.WriteCompleteEventHandler(OnWriteComplete), out request);
                 }
                 else
                 {
@@ -286,23 +286,23 @@ namespace DeviceOpcNet
                             retitems[i] = new Device.Item();
                             if (result.Length > i)
                             {
-                                retitems[i].Quality = ((Opc.Da.ItemValue)result[i]).Quality.ToString();
+                                retitems[i].Quality = result[i].Quality.ToString();
                                 retitems[i].ResultID = result[i].ResultID.Succeeded();
                                 retitems[i].ClientHandle = result[i].ClientHandle != null ? int.Parse(result[i].ClientHandle.ToString()) : 0;
                                 retitems[i].ServerHandle = result[i].ServerHandle != null ? int.Parse(result[i].ServerHandle.ToString()) : 0;
                                 retitems[i].DecimalDigit = result[i].DecimalDigit;
                                 if (result[i].DeviceByte == 0)
                                 {
-                                    retitems[i].BooleanValue = ((Opc.Da.ItemValue)result[i]).Value != null ? (bool)((Opc.Da.ItemValue)result[i]).Value : false;
+                                    retitems[i].BooleanValue = result[i].Value != null ? (bool)result[i].Value : false;
                                 }
                                 else if (result[i].DeviceByte == 1)
                                 {
-                                    retitems[i].Value = ((Opc.Da.ItemValue)result[i]).Value != null ? ((Opc.Da.ItemValue)result[i]).Value.ToString() : "0";
+                                    retitems[i].Value = result[i].Value != null ? result[i].Value.ToString() : "0";
                                     retitems[i].DecimalValue = int.Parse(retitems[i].Value.ToString());
                                 }
                                 else
                                 {
-                                    retitems[i].Value = ((Opc.Da.ItemValue)result[i]).Value != null ? ((Opc.Da.ItemValue)result[i]).Value.ToString() : "0";
+                                    retitems[i].Value = result[i].Value != null ? result[i].Value.ToString() : "0";
                                 }
                             }
                         }
@@ -330,7 +330,7 @@ namespace DeviceOpcNet
             }
         }
         /// <summary>
-        /// 异步读变量 实现完成
+        /// 异步读变量
         /// </summary>
         /// <param name="ItemValues">读取地址集合</param>
         /// <param name="requestHandle">读取请求句柄</param>
@@ -343,7 +343,6 @@ namespace DeviceOpcNet
                 Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.DEBUG, GroupName != null ? GroupName : "");
                 if (subscription != null)
                 {
-                    IdentifiedResult[] results = null;
                     IRequest request = null;
                     if (ItemValues != null)
                     {
@@ -363,11 +362,11 @@ namespace DeviceOpcNet
                             }
                         }
 
-                        results = subscription.Read(items, requestHandle, new Opc.Da.ReadCompleteEventHandler(OnReadComplete), out request);
+                        subscription.Read(items, requestHandle, new Opc.Da.ReadCompleteEventHandler(OnReadComplete), out request);
                     }
                     else
                     {
-                        results = subscription.Read(subscription.Items, requestHandle, new Opc.Da.ReadCompleteEventHandler(OnReadComplete), out request);
+                        subscription.Read(subscription.Items, requestHandle, new Opc.Da.ReadCompleteEventHandler(OnReadComplete), out request);
                     }
 
                 }
@@ -405,23 +404,23 @@ namespace DeviceOpcNet
                         retitems[i] = new Device.Item();
                         if (results.Length > i)
                         {
-                            retitems[i].Quality = ((Opc.Da.ItemValue)results[i]).Quality.ToString();
+                            retitems[i].Quality = results[i].Quality.ToString();
                             retitems[i].ResultID = results[i].ResultID.Succeeded();
                             retitems[i].ClientHandle = results[i].ClientHandle != null ? int.Parse(results[i].ClientHandle.ToString()) : 0;
                             retitems[i].ServerHandle = results[i].ServerHandle != null ? int.Parse(results[i].ServerHandle.ToString()) : 0;
                             retitems[i].DecimalDigit = results[i].DecimalDigit;
                             if (results[i].DeviceByte == 0)
                             {
-                                retitems[i].BooleanValue = ((Opc.Da.ItemValue)results[i]).Value != null ? (bool)((Opc.Da.ItemValue)results[i]).Value : false;
+                                retitems[i].BooleanValue = results[i].Value != null ? (bool)results[i].Value : false;
                             }
                             else if (results[i].DeviceByte == 1)
                             {
-                                retitems[i].Value = ((Opc.Da.ItemValue)results[i]).Value != null ? ((Opc.Da.ItemValue)results[i]).Value.ToString() : "0";
+                                retitems[i].Value = results[i].Value != null ? results[i].Value.ToString() : "0";
                                 retitems[i].DecimalValue = int.Parse(retitems[i].Value.ToString());
                             }
                             else//浮点整型，解析交给上层去处理
                             {
-                                retitems[i].Value = ((Opc.Da.ItemValue)results[i]).Value != null ? ((Opc.Da.ItemValue)results[i]).Value.ToString() : "0";
+                                retitems[i].Value = results[i].Value != null ? results[i].Value.ToString() : "0";
                             }
                         }
                     }
@@ -478,7 +477,7 @@ namespace DeviceOpcNet
             }
         }
         /// <summary>
-        /// 刷新OPC Subscription 异步刷新可以做 断线监控  实现完成
+        /// 刷新OPC Subscription 异步刷新可以做 断线监控
         /// </summary>
         /// <param name="requestHandle"></param>
         public void Refresh(Object requestHandle)
@@ -490,8 +489,8 @@ namespace DeviceOpcNet
                     arrLog = new ArrayList();
                     arrLog.Add(String.Format("刷新 subscription"));
                     Log.GetIns().WriteReadmeLog(arrLog, Log.LogType.DEBUG, GroupName != null ? GroupName : "");
-                    IRequest requestr;
-                    subscription.Refresh(requestHandle, out requestr);
+                    IRequest request;
+                    subscription.Refresh(requestHandle, out request);
                 }
                 else
                 {
