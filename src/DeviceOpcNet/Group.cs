@@ -12,7 +12,8 @@ namespace DeviceOpcNet
 {
     public class Group : IOPCGroup, IDisposable
     {
-        private ArrayList arrLog = new ArrayList();
+        [ThreadStatic]
+        private static ArrayList arrLog;
         internal Opc.Da.Subscription subscription { get; set; }
         /// <summary>
         /// 组名称

@@ -27,6 +27,7 @@ namespace DeviceOpcNet
         {
             try
             {
+                this.m_server = null;
                 Opc.Server[] availableServers = this.m_discovery.GetAvailableServers(Specification.COM_DA_20, DeviceServer.RemoteIP, null);
                 if (availableServers != null)
                 {

@@ -74,12 +74,45 @@ namespace DeviceOpcNet.Tests
             Start("HandshakeTests.PCShort");
             using (Server plugin = Connect("HandshakeTests.PCShort"))
             {
-                IPCRequestHandshake handshake = plugin.CreatePCRequestHandshake(NewGroup("Short", 0, 0, 0));
-                object result = null;
-                handshake.DeviceActionComplete += e => result = e;
-                handshake.DeviceAction();
-                Assert.Equal("1", result);
+                foreach (Group<Item> group in new[] { NewGroup("Short", 0, 0, 0), new Group<Item> { Name = "NoItems" } })
+                {
+                    IPCRequestHandshake handshake = plugin.CreatePCRequestHandshake(group);
+                    object result = null;
+                    handshake.DeviceActionComplete += e => result = e;
+                    handshake.DeviceAction();
+                    Assert.Equal("1", result);
+                    ((IDisposable)handshake).Dispose();
+                }
             }
+        }
+
+        [Fact]
+        public void HandshakesOfAGroupNotInTheChannelAreNullAndLogged()
+        {
+            string log = Path.Combine(AppContext.BaseDirectory, "Log", DateTime.Now.ToString("yyyyMMdd") + "_HandshakeErrorLog_HandshakeTests.Missing.log");
+            if (File.Exists(log))
+            {
+                File.Delete(log);
+            }
+            Start("HandshakeTests.Missing");
+            using (Server plugin = Connect("HandshakeTests.Missing"))
+            {
+                Assert.Null(plugin.CreatePCRequestHandshake(Line1(NewGroup("PC", 0, 0, 0, 0)), "HandshakeTests.Missing"));
+                Assert.Null(plugin.CreatePLCRepuestHandshake(Line1(NewGroup("PLC", 0, 0, 0, 0)), "HandshakeTests.Missing"));
+                Assert.Contains("Sequence contains no element", File.ReadAllText(log));
+            }
+        }
+
+        [Fact]
+        public void DisposedHandshakesWriteNoMoreWhenALateWriteFails()
+        {
+            FailingFirstWriteGroup group = new FailingFirstWriteGroup { DeviceGroup = NewGroup("Late", 0, 0, 0, 0) };
+            FailingFirstWriteServer server = new FailingFirstWriteServer { Group = group };
+            new PCRequestHandshake(server, group.DeviceGroup).Dispose();
+            new PLCRepuestHandshake(server, group.DeviceGroup).Dispose();
+            group.AsyncWrite(group.DeviceGroup.ListItems.ToArray(), 1);
+            Thread.Sleep(300);
+            Assert.Equal(new object[] { 1 }, group.Written);
         }
 
         [Fact]

@@ -37,7 +37,9 @@ namespace DeviceOpcNet.Tests
             SimulatedServer.Start("opc-host", "ServerTests.Remote");
             Assert.False(new Server().ConnectRemoteServer(new DeviceServer { RemoteIP = "127.0.0.1", ServerName = "ServerTests.Missing" }));
             Assert.False(new Server().ConnectRemoteServer(new DeviceServer { RemoteIP = "127.0.0.1", ServerName = "ServerTests.Remote" }));
-            Assert.True(new Server().ConnectRemoteServer(new DeviceServer { RemoteIP = "opc-host", ServerName = "ServerTests.Remote" }));
+            Server server = new Server();
+            Assert.True(server.ConnectRemoteServer(new DeviceServer { RemoteIP = "opc-host", ServerName = "ServerTests.Remote" }));
+            Assert.False(server.ConnectRemoteServer(new DeviceServer { RemoteIP = "opc-host", ServerName = "ServerTests.Missing" }));
             simulated.Shutdown("stopped");
             Assert.False(new Server().ConnectRemoteServer(new DeviceServer { RemoteIP = "127.0.0.1", ServerName = "ServerTests.Connect" }));
         }

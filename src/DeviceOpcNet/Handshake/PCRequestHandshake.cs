@@ -23,7 +23,8 @@ namespace DeviceOpcNet.Handshake
         /// <summary>
         /// 日志
         /// </summary>
-        ArrayList arrLog = new ArrayList();
+        [ThreadStatic]
+        static ArrayList arrLog;
 
         /// <summary>
         /// 是否可以启动
@@ -144,7 +145,7 @@ namespace DeviceOpcNet.Handshake
         {
             try
             {
-                this.Group = Channel.ListItems.Where(n => n.Name == GroupName).FirstOrDefault();
+                this.Group = Channel.ListItems.Where(n => n.Name == GroupName).First();
                 this.GroupStart = new Group<Item>();
                 this.GroupStart.ListItems = new List<Item>();
                 this.GroupStart.SubscriptionHandle = Guid.NewGuid().ToString();
@@ -213,7 +214,8 @@ namespace DeviceOpcNet.Handshake
             }
             catch (Exception e)
             {
-                Log.GetIns().WriteErrorLog(e, Log.LogType.HandshakeErrorLog, this.Group.Name);
+                Log.GetIns().WriteErrorLog(e, Log.LogType.HandshakeErrorLog, GroupName);
+                throw;
             }
         }
         #endregion
@@ -561,11 +563,10 @@ namespace DeviceOpcNet.Handshake
         {
             try
             {
-                if (!isWriteComplete)
+                if (!Interlocked.CompareExchange(ref isWriteComplete, false, true))
                 {
                     return;
                 }
-                isWriteComplete = false;
                 Task t = new Task(() =>
                 {
                     try
@@ -762,9 +763,15 @@ namespace DeviceOpcNet.Handshake
             this.Start = false;
             this.Request = false;
             this.isRunning = false;
-            this.startRequestONdd.Stop();
-            this.startOFFdd.Stop();
-            this.RequestOFFdd.Stop();
+            this.startRequestONdd?.Stop();
+            this.startOFFdd?.Stop();
+            this.RequestOFFdd?.Stop();
+            this.startRequestONdd?.TimeElapsedComplete -= startRequestONdd_TimeElapsedComplete;
+            this.startOFFdd?.TimeElapsedComplete -= startOFFdd_TimeElapsedComplete;
+            this.RequestOFFdd?.TimeElapsedComplete -= RequestOFFdd_TimeElapsedComplete;
+            OPCGroup?.AsyncWriteComplete -= OPCGroup_AsyncWriteComplete;
+            OPCGroupStart?.AsyncWriteComplete -= OPCGroupStart_AsyncWriteComplete;
+            OPCGroupRequest?.AsyncWriteComplete -= OPCGroupRequest_AsyncWriteComplete;
 
         }
         #endregion

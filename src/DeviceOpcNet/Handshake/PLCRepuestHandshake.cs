@@ -33,7 +33,7 @@ namespace DeviceOpcNet.Handshake
         {
             try
             {
-                this.Group = Channel.ListItems.Where(n => n.Name == GroupName).FirstOrDefault();
+                this.Group = Channel.ListItems.Where(n => n.Name == GroupName).First();
                 OPCGroup = OPCServer.CreateGroup(Channel, GroupName, DataChangeEventHandler);
                 if (OPCGroup != null)
                 {
@@ -47,10 +47,12 @@ namespace DeviceOpcNet.Handshake
             }
             catch (Exception ex)
             {
-                Log.GetIns().WriteErrorLog(ex, LogType.ERROR, Group.Name);
+                Log.GetIns().WriteErrorLog(ex, LogType.ERROR, GroupName);
+                throw;
             }
         }
-        ArrayList arrLog = new ArrayList();
+        [ThreadStatic]
+        static ArrayList arrLog;
         /// <summary>
         /// 一个通道一个实例化对象
         /// </summary>
@@ -527,6 +529,9 @@ namespace DeviceOpcNet.Handshake
             StartOFFBack = false;
             isReceiveON = true;
             isReceiveOFF = true;
+            ReceiveONdd?.TimeElapsedComplete -= ReceiveONdd_TimeElapsedComplete;
+            ReceiveOFFdd?.TimeElapsedComplete -= ReceiveOFFdd_TimeElapsedComplete;
+            OPCGroup?.AsyncWriteComplete -= OPCGroup_AsyncWriteComplete;
         }
     }
 }
